@@ -17,6 +17,13 @@ namespace LanbeVik.Shared.Contracts
         public string ErrorKey { get; set; } = "";
     }
 
+    public sealed class AuthRegisterRequestDto
+    {
+        public string UserName { get; set; } = "";
+        public string Email { get; set; } = "";
+        public string Password { get; set; } = "";
+    }
+
     /// <summary>
     /// Registration result; the user id, email and token go with a successful result.
     /// </summary>

@@ -15,6 +15,36 @@ namespace LanbeVik.Shared.Contracts
     }
 
     /// <summary>
+    /// Mirrors EfTradeHistory without UserId; Type and Source are the enums' int values.
+    /// </summary>
+    public class StoredTradeHistoryItemDto
+    {
+        public DateTime TimestampUtc { get; set; }
+        public int Type { get; set; }
+        public string Symbol { get; set; } = "";
+        public double Price { get; set; }
+        public double Quantity { get; set; }
+        public int Source { get; set; }
+        public string Currency { get; set; } = "";
+    }
+
+    /// <summary>
+    /// Mirrors EfPosition without UserId.
+    /// </summary>
+    public class StoredPositionItemDto
+    {
+        public string? Account { get; set; }
+        public string Symbol { get; set; } = "";
+        public string? SecType { get; set; }
+        public string? Currency { get; set; }
+        public string? Exchange { get; set; }
+        public string? PrimaryExch { get; set; }
+        public int ConId { get; set; }
+        public double QtySum { get; set; }
+        public int Source { get; set; }
+    }
+
+    /// <summary>
     /// Mirrors EfAccountSummary without UserId, since the bundle already belongs to one user.
     /// </summary>
     public class StoredAccountSummaryItemDto

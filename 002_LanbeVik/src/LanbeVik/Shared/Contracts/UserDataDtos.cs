@@ -56,4 +56,57 @@ namespace LanbeVik.Shared.Contracts
         public string? TradeHistoriesJson { get; set; }
     }
     #endregion IBridgeHostDataDto
+
+    #region IbBridgeRequestPayloadDto
+    /// <summary>Payload of the Bars operation: the contract, its key and the series wanted.</summary>
+    public sealed class IbBridgeBarsPayloadDto
+    {
+        public string ContractKey { get; set; } = "";
+        public string Symbol { get; set; } = "";
+        public string? SecType { get; set; }
+        public string? Exchange { get; set; }
+        public string? Currency { get; set; }
+        public string? PrimaryExch { get; set; }
+        /// <summary>A BarSizeType name, such as Day1.</summary>
+        public string? BarSize { get; set; }
+        public int DurationNum { get; set; }
+        /// <summary>A DurationUnit name, such as M.</summary>
+        public string? DurationUnit { get; set; }
+    }
+
+    /// <summary>Payload of the ContractDetails operation.</summary>
+    public sealed class IbBridgeContractDetailsPayloadDto
+    {
+        public string ContractKey { get; set; } = "";
+        public string Symbol { get; set; } = "";
+        public string? SecType { get; set; }
+        public string? Exchange { get; set; }
+        public string? Currency { get; set; }
+        public string? PrimaryExch { get; set; }
+    }
+
+    /// <summary>Payload of the PlaceLimitOrder operation.</summary>
+    public sealed class IbBridgePlaceLimitOrderPayloadDto
+    {
+        public string Symbol { get; set; } = "";
+        public string? SecType { get; set; }
+        public string? Exchange { get; set; }
+        public string? Currency { get; set; }
+        public string? PrimaryExch { get; set; }
+        public double Quantity { get; set; }
+        public double LimitPrice { get; set; }
+        /// <summary>Buy or Sell.</summary>
+        public string Action { get; set; } = "";
+        public string OrderType { get; set; } = "LMT";
+    }
+
+    /// <summary>Payload of the PlaceMarketOrder operation.</summary>
+    public sealed class IbBridgePlaceMarketOrderPayloadDto
+    {
+        public string Symbol { get; set; } = "";
+        public double Quantity { get; set; }
+        /// <summary>Buy or Sell.</summary>
+        public string Action { get; set; } = "";
+    }
+    #endregion IbBridgeRequestPayloadDto
 }

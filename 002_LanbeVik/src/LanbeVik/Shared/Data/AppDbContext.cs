@@ -1,4 +1,3 @@
-using LanbeVik.Shared.Logging;
 using Microsoft.EntityFrameworkCore;
 
 namespace LanbeVik.Shared.Data

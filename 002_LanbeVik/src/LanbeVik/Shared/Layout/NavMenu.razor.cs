@@ -1,4 +1,3 @@
-using LanbeVik.Shared.Common;
 using LanbeVik.Shared.Interfaces;
 using LanbeVik.Shared.Services;
 using Microsoft.AspNetCore.Components;

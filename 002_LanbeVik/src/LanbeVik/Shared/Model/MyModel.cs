@@ -46,7 +46,7 @@ namespace LanbeVik.Shared.Model
                     // Migrations may not have been applied yet; try seeding from the .tvList files.
                     try
                     {
-                        SystemWatchListSeeder.EnsureSeeded(db, tvListDirectory);
+                        SystemWatchListSeeder.EnsureSeeded(db, tvListDirectory, null);
                         // Clearing again makes the database load start from empty lists.
                         MyModel.WatchListTags.Clear();
                         MyModel.WatchList.Clear();
@@ -315,15 +315,15 @@ namespace LanbeVik.Shared.Model
             // 2. 遍歷每個 symbolKey，轉換成 ChartMarker 清單並寫入 SymbolMarkers
             foreach (var symbolKey in grouped.Keys)
             {
-                // Every side other than BUY is drawn as a red down arrow.
+                // Every side other than Buy is drawn as a red down arrow.
                 SymbolMarkers[symbolKey] = grouped[symbolKey]
                     .Select(item => new ChartMarker
                     {
                         time = Utility.DateTimeToUnix(item.Timestamp),
                         position = "inBar",
                         price = item.Price,
-                        color = (item.Type == ActionSide.BUY) ? "green" : "red",
-                        shape = (item.Type == ActionSide.BUY) ? "arrowUp" : "arrowDown",
+                        color = (item.Type == TradeType.Buy) ? "green" : "red",
+                        shape = (item.Type == TradeType.Buy) ? "arrowUp" : "arrowDown",
                         text = $"{item.Type} {item.Quantity}",
                         symbol = item.Symbol
                     })

@@ -31,6 +31,7 @@ public partial class Chart : BasePage, IDisposable
 
     DotNetObjectReference<Chart>? _dotNetRef;
     OrderDialog? _orderDialog;
+    string? _pendingOrderAction;
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
@@ -281,21 +282,29 @@ public partial class Chart : BasePage, IDisposable
     public void OnBuyClick() 
     { 
         LogTool.LogMethodEntry();
+        _pendingOrderAction = "Buy";
+        OpenOrderDialog();
     }
     
     public void OnSellClick() 
     { 
         LogTool.LogMethodEntry();
+        _pendingOrderAction = "Sell";
+        OpenOrderDialog();
     }
     
     public void OnGridInClick() 
     { 
         LogTool.LogMethodEntry();
+        _pendingOrderAction = null;
+        OpenOrderDialog();
     } 
 
     public void OnGridOutClick()
     {
         LogTool.LogMethodEntry();
+        _pendingOrderAction = null;
+        OpenOrderDialog();
     }
 
     protected void OpenChart(BaseListItem product)
@@ -345,9 +354,9 @@ public partial class Chart : BasePage, IDisposable
         LogTool.LogMethodEntry();
 
         if (MyModel.Selected == null) return;
-        // The sign of SuggestedQuantity picks the side and its magnitude is the size: -30 becomes
-        // Sell 30, while 0 becomes Buy 0.
-        var action = request.SuggestedQuantity >= 0 ? "Buy" : "Sell";
+        // Buy and Sell fix the side; after Grid In or Grid Out the sign of SuggestedQuantity picks
+        // it. The magnitude is the size: -30 becomes Sell 30, while 0 becomes Buy 0.
+        var action = _pendingOrderAction ?? (request.SuggestedQuantity >= 0 ? "Buy" : "Sell");
 
         IBClient.PlaceLimitOrder(MyModel.Selected, Math.Abs(request.SuggestedQuantity), (double)request.Price, action, request.OrderType.ToString());
         MyModel.SymbolColumns[MyModel.Selected.Symbol].InitAmountUsd = request.ReturnInitAmountUsd;

@@ -1,6 +1,4 @@
 using LanbeVik.Shared.Components;
-using LanbeVik.Shared.Data.GridStructure.Controls;
-using LanbeVik.Shared.Functions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Routing;
@@ -8,7 +6,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using static LanbeVik.Shared.Data.FormGrid.ControlDefinition;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace LanbeVik.Shared.Pages

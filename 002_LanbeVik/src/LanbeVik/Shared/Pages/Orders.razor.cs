@@ -1,6 +1,5 @@
 using LanbeVik.Shared.Components;
 using LanbeVik.Shared.Model;
-using LanbeVik.Shared.Services.IB;
 using BelraRel.Protocols;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace LanbeVik.Shared.Pages;
 
 [Route("/Settings")]
-public class Settings : BasePage
+public partial class Settings : BasePage
 {
     [Inject] private LocalizerService L { get; set; } = default!;
 

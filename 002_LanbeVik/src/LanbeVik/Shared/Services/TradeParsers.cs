@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using LanbeVik.Shared.Model;
 using BelraRel.Protocols;
-using static LanbeVik.Shared.Utils.MkTool;
 
 namespace LanbeVik.Shared.Services;
 

@@ -5,15 +5,15 @@ using LanbeVik.Shared.Services;
 namespace LanbeVik.Shared.Interfaces.Data
 {
     /// <summary>
-    /// Other members return the user id as a string, while ConfirmEmailAsync takes it as a Guid, so
-    /// callers must convert between the two forms.
+    /// Users are named by user name or e-mail, except ConfirmEmailAsync, which takes the user id as
+    /// a Guid. A failure carries a localizer key, not display text.
     /// </summary>
     public interface IAccountService
     {
-        Task<(bool ok, string role, string userId)> ValidateCredentialsAsync(string userName, string password);
+        Task<(bool success, string? errorKey, string? userName)> ValidateCredentialsAsync(string userName, string password);
         Task<RegisterOutcome> RegisterAsync(string userName, string email, string password);
-        Task<(bool ok, string message)> ConfirmEmailAsync(Guid userId, string token);
+        Task<(bool success, string? errorKey)> ConfirmEmailAsync(Guid userId, string token);
         Task<ResendVerificationOutcome> RequestVerificationEmailAsync(string userNameOrEmail);
-        Task<(bool ok, string userId, string error)> EnsureGoogleUserAsync(string email, string? googleSubject = null, string? displayName = null);
+        Task<(bool success, string? errorKey, string? userName)> EnsureGoogleUserAsync(string email, string? googleSubject = null, string? displayName = null);
     }
 }

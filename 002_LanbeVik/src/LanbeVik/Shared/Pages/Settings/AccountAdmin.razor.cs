@@ -1,9 +1,8 @@
 using LanbeVik.Shared.Layout;
-using LanbeVik.Shared.Manager;
 using Microsoft.AspNetCore.Components;
 using static LanbeVik.Shared.Config;
 
-namespace LanbeVik.Shared.Pages.Settings
+namespace LanbeVik.Shared.Pages
 {
     public partial class AccountAdmin
     {

@@ -2,7 +2,7 @@ using LanbeVik.Shared.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
-namespace LanbeVik.Shared.Pages.Settings;
+namespace LanbeVik.Shared.Pages;
 
 public partial class Settings
 {
