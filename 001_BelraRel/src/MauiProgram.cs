@@ -6,8 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Microsoft.Maui.Hosting;
 using Blazored.LocalStorage;
-using LanbeVik.Shared.Access;
-using LanbeVik.Shared.Clients;
 using LanbeVik.Shared.Interfaces;
 using LanbeVik.Shared.Interfaces.AppData;
 using LanbeVik.Shared.Interfaces.Data;
@@ -22,7 +20,6 @@ using LanbeVik.Shared;
 using System.Net.Http;
 using BelraRel.Maui.Services;
 using BelraRel;
-using CSharpAPI;
 
 namespace BelraRel
 {

@@ -39,7 +39,7 @@ public class EClientSocket
         catch (Exception ex)
         {
             _writer = null;
-            _wrapper.error(-1, 502, "Couldn't connect to TWS: " + ex.Message);
+            _wrapper.error(-1, 502, "Couldn't connect to TWS: " + ex.GetBaseException().Message);
             _wrapper.connectionClosed();
         }
     }
