@@ -184,6 +184,16 @@ public sealed class AppFixture : IAsyncLifetime
         return page;
     }
 
+    private IBClient? _orderReader;
+
+    /// <summary>The orders the gateway stand-in holds for a symbol, read through a client of the test's own.</summary>
+    public async Task<List<LanbeVik.Shared.Model.OrderRecord>> GatewayOrdersAsync(string symbol)
+    {
+        if (_orderReader?.IsConnected != true)
+            _orderReader = await IBClientTests.ConnectedClientAsync();
+        return await IBClientTests.OpenOrdersAsync(_orderReader, symbol);
+    }
+
     /// <summary>Waits until the nav's gateway pill reads the given state.</summary>
     public static Task GatewayPillAsync(IPage page, string state) =>
         Assertions.Expect(page.Locator(".gw-pill-info")).ToContainTextAsync("IB Gateway: " + state, new() { Timeout = 30_000 });

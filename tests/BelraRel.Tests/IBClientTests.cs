@@ -35,10 +35,10 @@ public class IBClientTests
         return services.BuildServiceProvider();
     }
 
-    private static IBClient NewClient() =>
+    public static IBClient NewClient() =>
         new(Services().GetRequiredService<IServiceScopeFactory>(), new LocalIbRuntimeMode(), new NullIbBridgeInvoker());
 
-    private static async Task<IBClient> ConnectedClientAsync()
+    public static async Task<IBClient> ConnectedClientAsync()
     {
         var ib = NewClient();
         var changed = 0;
@@ -66,7 +66,7 @@ public class IBClientTests
     private static double LastClose(string file) =>
         double.Parse(File.ReadLines(Path.Combine(AppFixture.Root, "stubs", "IbGateway", "data", "bars", file)).Last().Split(',')[4], CultureInfo.InvariantCulture);
 
-    private static async Task<List<OrderRecord>> OpenOrdersAsync(IBClient ib, string symbol)
+    public static async Task<List<OrderRecord>> OpenOrdersAsync(IBClient ib, string symbol)
     {
         MyModel.OrderRecords.Clear();
         ib.RequestOpenOrders();
