@@ -77,7 +77,7 @@ public class BrowserJobsTests
         var page = await _app.NewPageAsync();
         await page.GotoAsync(Url("Orders"));
 
-        await page.WaitForURLAsync(new Regex("/login\\?returnUrl=Orders$"));
+        await Expect(page).ToHaveURLAsync(new Regex("/login\\?returnUrl=Orders$"));
         await Expect(page.Locator(".page.theme-dark main .card-title")).ToHaveTextAsync("LanbeVik 登入");
         await Expect(page.Locator(".gw-app-bar .gw-brand")).ToHaveTextAsync("LanbeVik");
         await Expect(page.Locator(".gw-main-tabs .gw-tab")).ToHaveTextAsync(["登入", "註冊"]);
@@ -116,7 +116,7 @@ public class BrowserJobsTests
         await Expect(Alert(page, "success")).ToContainTextAsync("註冊成功");
         Assert.StartsWith("/confirm-email?userId=", await _app.ConfirmationLinkAsync(user));
         await Button(page, "前往登入").ClickAsync();
-        await page.WaitForURLAsync(new Regex("/login\\?registered=1$"));
+        await Expect(page).ToHaveURLAsync(new Regex("/login\\?registered=1$"));
     }
 
     [Fact]
@@ -176,7 +176,7 @@ public class BrowserJobsTests
         await name.FillAsync(user.ToUpperInvariant() + "@EXAMPLE.COM");
         await password.FillAsync(AppFixture.Password);
         await Button(page, "登入").ClickAsync();
-        await page.WaitForURLAsync(Url());
+        await Expect(page).ToHaveURLAsync(Url());
         await Expect(page.Locator(".gw-user-name")).ToHaveTextAsync(user);
         await Expect(page.Locator(".gw-main-tabs .gw-tab")).ToHaveCountAsync(7);
         await Expect(page.Locator(".gw-pill-success")).ToContainTextAsync("Bridge: Connected");
@@ -190,10 +190,10 @@ public class BrowserJobsTests
 
         await page.Locator(".gw-btn-logout").ClickAsync();
 
-        await page.WaitForURLAsync(new Regex("/login$"));
+        await Expect(page).ToHaveURLAsync(new Regex("/login$"));
         await Expect(page.Locator(".gw-main-tabs .gw-tab")).ToHaveTextAsync(["登入", "註冊"]);
         await page.GotoAsync(Url("Account"));
-        await page.WaitForURLAsync(new Regex("/login\\?returnUrl=Account$"));
+        await Expect(page).ToHaveURLAsync(new Regex("/login\\?returnUrl=Account$"));
     }
 
     [Fact]
@@ -250,7 +250,7 @@ public class BrowserJobsTests
         await Expect(expanded).ToContainTextAsync("MICROSOFT CORP");
         await Expect(expanded.Locator("button")).ToHaveTextAsync(["Chart", "Buy", "Sell"]);
         await expanded.Locator("button", new() { HasText = "Chart" }).ClickAsync();
-        await page.WaitForURLAsync(Url("Chart"));
+        await Expect(page).ToHaveURLAsync(Url("Chart"));
         await Expect(page.Locator(".card-header .fw-bold")).ToContainTextAsync("MSFT_USD");
 
         await page.GotoAsync(Url());
