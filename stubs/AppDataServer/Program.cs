@@ -86,16 +86,7 @@ auth.MapPost("register", async (AuthRegisterRequestDto req, AppDbContext db) =>
     };
     var token = IssueToken(user);
     db.AppUsers.Add(user);
-    try
-    {
-        await db.SaveChangesAsync();
-    }
-    catch (DbUpdateException)
-    {
-        // Lost a race with a simultaneous registration of the same name or e-mail.
-        return Error400(await db.AppUsers.AnyAsync(u => u.NormalizedUserName == normalizedName)
-            ? "Register.ErrorDuplicate" : "Register.ErrorEmailTaken");
-    }
+    await db.SaveChangesAsync();
     PrintConfirmationLink(user, token);
     return Results.Ok(new { userId = user.Id, email = user.Email, verificationToken = token });
 });

@@ -400,6 +400,9 @@ public class BrowserJobsTests
         var page = await ConnectedPageAsync("set");
         await ShowListAsync(page, "All", "QQQ_USD");
         await TabAsync(page, "Settings");
+        // The form takes the stored settings in once they are read from local storage.
+        await Expect(page.Locator("#theme-dark")).ToBeCheckedAsync();
+        await Task.Delay(500);
         var dark = await BackgroundAsync(page);
         await page.Locator("#theme-light").CheckAsync();
         await page.Locator("#lang-en").CheckAsync();
