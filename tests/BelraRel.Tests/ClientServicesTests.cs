@@ -4,6 +4,7 @@ using BelraRel.Protocols;
 using IBApi;
 using LanbeVik.Shared.Contracts;
 using LanbeVik.Shared.Interfaces;
+using LanbeVik.Shared.Interfaces.AppData;
 using LanbeVik.Shared.Interfaces.Data;
 using LanbeVik.Shared.Model;
 using LanbeVik.Shared.Options;
@@ -50,7 +51,7 @@ public class ClientServicesTests
     }
 
     /// <summary>Records the body of every request the AppData client sends.</summary>
-    private sealed class Recorder : DelegatingHandler
+    public sealed class Recorder : DelegatingHandler
     {
         public readonly List<string> Bodies = new();
 
@@ -62,7 +63,8 @@ public class ClientServicesTests
         }
     }
 
-    private static ServiceProvider Services(Recorder? recorder = null)
+    /// <summary>The app's AppData services as MauiProgram registers them, on the AppData stand-in.</summary>
+    public static ServiceProvider Services(Recorder? recorder = null)
     {
         var services = new ServiceCollection();
         services.Configure<AppDataApiOptions>(o => o.BaseUrl = AppFixture.ServerUrl);
@@ -76,6 +78,8 @@ public class ClientServicesTests
         services.AddMemoryCache();
         services.AddScoped<IAccountService, HttpAccountService>();
         services.AddScoped<AuthSessionService>();
+        services.AddScoped<IStoredBarsDataService, HttpStoredBarsDataService>();
+        services.AddScoped<IContractDetailsDataService, HttpContractDetailsDataService>();
         return services.BuildServiceProvider();
     }
 
@@ -133,7 +137,7 @@ public class ClientServicesTests
     public async Task UserDataBundle_RoundTripsThroughTheServer()
     {
         var user = await _app.NewUserAsync("bundle");
-        var ib = new IBClient(Services().GetRequiredService<IServiceScopeFactory>(), new LocalIbRuntimeMode(), new NullIbBridgeInvoker());
+        var ib = IBClientTests.NewClient();
         await using var services = Services();
         var persistence = new HttpUserDataPersistence(services.GetRequiredService<IHttpClientFactory>(), services.GetRequiredService<IOptions<AppDataApiOptions>>());
         var local = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Local);

@@ -25,18 +25,8 @@ public class IBClientTests
 
     public IBClientTests(AppFixture app) => _app = app;
 
-    private static IServiceProvider Services()
-    {
-        var services = new ServiceCollection();
-        services.Configure<AppDataApiOptions>(o => o.BaseUrl = AppFixture.ServerUrl);
-        services.AddHttpClient("AppData", c => c.BaseAddress = new Uri(AppFixture.ServerUrl));
-        services.AddScoped<IStoredBarsDataService, HttpStoredBarsDataService>();
-        services.AddScoped<IContractDetailsDataService, HttpContractDetailsDataService>();
-        return services.BuildServiceProvider();
-    }
-
     public static IBClient NewClient() =>
-        new(Services().GetRequiredService<IServiceScopeFactory>(), new LocalIbRuntimeMode(), new NullIbBridgeInvoker());
+        new(ClientServicesTests.Services().GetRequiredService<IServiceScopeFactory>(), new LocalIbRuntimeMode(), new NullIbBridgeInvoker());
 
     public static async Task<IBClient> ConnectedClientAsync()
     {
