@@ -197,7 +197,7 @@ public class IBClient : EWrapper
     public void RequestKlineDataRefresh(bool includeGlobalKeys, bool fromQuoteTable)
     {
         LogTool.LogMethodEntry();
-        var items = MyModel.WatchList.Cast<BaseListItem>()
+        var items = MyModel.WatchList.ToList().Cast<BaseListItem>()
             .Concat(MyModel.PositionList.ToList())
             .Concat(includeGlobalKeys ? GlobalContracts.Select(c => new BaseListItem { Contract = c }) : [])
             .DistinctBy(item => item.Contract.GetKey())

@@ -78,8 +78,6 @@ public class Execution
 {
     public string? ExecId { get; set; }
     public int OrderId { get; set; }
-    public int ClientId { get; set; }
-    public long PermId { get; set; }
     public string? AcctNumber { get; set; }
     /// <summary>"yyyyMMdd-HH:mm:ss" in the gateway's local time.</summary>
     public string? Time { get; set; }

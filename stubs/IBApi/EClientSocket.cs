@@ -50,8 +50,6 @@ public class EClientSocket
         _tcp?.Close();
     }
 
-    public void reqIds(int numIds) => Send(new WireMessage { Msg = "reqIds" });
-
     public void reqHistoricalData(int tickerId, Contract contract, string endDateTime, string durationStr,
         string barSizeSetting, string whatToShow, int useRTH, int formatDate, bool keepUpToDate) =>
         Send(new WireMessage

@@ -90,7 +90,6 @@ string Handle(WireMessage m, int clientId, List<WireMessage> answers)
     switch (m.Msg)
     {
         case "startApi":
-        case "reqIds":
             answers.Add(new WireMessage { Msg = "nextValidId", OrderId = NextValidId() });
             return $" clientId {clientId}";
 

@@ -164,11 +164,18 @@ public sealed class AppFixture : IAsyncLifetime
         command.ExecuteNonQuery();
     }
 
-    /// <summary>A fresh browser context, so every test starts with empty local storage.</summary>
+    private IBrowserContext? _context;
+
+    /// <summary>
+    /// A fresh browser context, so every test starts with empty local storage. The app has one
+    /// webview, so the previous test's page is closed first.
+    /// </summary>
     public async Task<IPage> NewPageAsync()
     {
-        var context = await Browser.NewContextAsync(new BrowserNewContextOptions { ViewportSize = new ViewportSize { Width = 1400, Height = 1000 } });
-        var page = await context.NewPageAsync();
+        if (_context != null)
+            await _context.CloseAsync();
+        _context = await Browser.NewContextAsync(new BrowserNewContextOptions { ViewportSize = new ViewportSize { Width = 1400, Height = 1000 } });
+        var page = await _context.NewPageAsync();
         page.SetDefaultTimeout(30_000);
         return page;
     }
