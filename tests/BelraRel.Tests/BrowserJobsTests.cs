@@ -42,6 +42,9 @@ public class BrowserJobsTests
         await AppFixture.GatewayPillAsync(page, "Connected");
         await page.GotoAsync(Url(path));
         await page.Locator(".gw-user-name").WaitForAsync();
+        // The first render loads the user's bundle, which replaces the positions, trades and
+        // account summary; let it land before the test asks the gateway for them.
+        await Task.Delay(1500);
         return page;
     }
 
