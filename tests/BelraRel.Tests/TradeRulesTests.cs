@@ -110,6 +110,7 @@ public class TradeRulesTests
         Assert.Equal(10, c.DiffFirst, 6);
         Assert.Equal(2000, c.InitAmountUsd, 6);
         Assert.Equal(2200, c.CurrentAmountUsd, 6);
+        Assert.Equal(-2000, c.Profit, 6);
         Assert.Equal(-2200, c.SuggestedAmountUsd, 6);
         Assert.Equal(ActionStatus.Out.ToString(), c.Action);
         MyModel.PositionList.Clear();

@@ -30,7 +30,7 @@ namespace LanbeVik.Shared.TradeLogic {
 
             List<TradeHistory> allTradeHistories = LanbeVik.Shared.Model.MyModel.TradeHistories.ToList();
             columns.Position = positionItem?.QtySum ?? 0;
-            columns.Profit = allTradeHistories.Where(t => t.Symbol == symbol).Sum(t => -t.Quantity * t.Price);
+            columns.Profit = allTradeHistories.Where(t => t.Symbol == positionItem.Contract.Symbol).Sum(t => -t.Quantity * t.Price);
 
             List<TradeHistory> symbolMatchTrade = allTradeHistories.Where(item => item.Symbol == positionItem.Contract.Symbol).ToList();
             TradeHistory? lastTrade = symbolMatchTrade.LastOrDefault();
