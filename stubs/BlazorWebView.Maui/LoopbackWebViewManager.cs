@@ -18,6 +18,7 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui;
 internal sealed class LoopbackWebViewManager : WebViewManager
 {
     public const string BridgePath = "/__webview_bridge";
+    private const string AttachPageMessage = "__bwv:[\"AttachPage\"";
 
     // What WebView2's AddScriptToExecuteOnDocumentCreated adds on Windows: window.external over
     // the bridge socket; then, as MAUI does for its autostart="false" host page, Blazor.start()
@@ -86,12 +87,11 @@ internal sealed class LoopbackWebViewManager : WebViewManager
         }
     }
 
-    /// <summary>Takes a page's bridge socket; the newest page is the one the manager talks to.</summary>
+    /// <summary>Takes a page's bridge socket; the page that attached last is the one the manager talks to.</summary>
     public async Task AcceptBridgeAsync(HttpContext context)
     {
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         var outbox = Channel.CreateUnbounded<string>(new UnboundedChannelOptions { SingleReader = true });
-        Interlocked.Exchange(ref _outbox, outbox)?.Writer.TryComplete();
         var sending = PumpAsync(socket, outbox.Reader);
 
         var buffer = new byte[16 * 1024];
@@ -108,7 +108,15 @@ internal sealed class LoopbackWebViewManager : WebViewManager
                     continue;
                 var text = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
                 message.SetLength(0);
-                if (_outbox == outbox)
+                // The page takes the manager's output from its AttachPage on, ordered on the renderer's
+                // dispatcher after the previous page's renders, which still go to that page.
+                if (text.StartsWith(AttachPageMessage, StringComparison.Ordinal))
+                    await Dispatcher.InvokeAsync(() =>
+                    {
+                        Interlocked.Exchange(ref _outbox, outbox)?.Writer.TryComplete();
+                        MessageReceived(_appBaseUri, text);
+                    });
+                else if (_outbox == outbox)
                     MessageReceived(_appBaseUri, text);
             }
         }
