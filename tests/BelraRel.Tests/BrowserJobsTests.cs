@@ -254,7 +254,8 @@ public class BrowserJobsTests
         await Expect(expanded.Locator("button")).ToHaveTextAsync(["Chart", "Buy", "Sell"]);
         await expanded.Locator("button", new() { HasText = "Chart" }).ClickAsync();
         await Expect(page).ToHaveURLAsync(Url("Chart"));
-        await Expect(page.Locator(".card-header .fw-bold")).ToContainTextAsync("MSFT_USD");
+        // The URL changes before the Chart page renders: wait for the Chart's own header, not the watch list's.
+        await Expect(page.Locator(".card-header .fw-bold", new() { HasText = "Symbol =" })).ToContainTextAsync("MSFT_USD");
 
         await page.GotoAsync(Url());
         await page.Locator("button[title='欄位顯示']").ClickAsync();
