@@ -37,6 +37,7 @@ public sealed class AppFixture : IAsyncLifetime
     private readonly ConcurrentQueue<string> _serverOutput = new();
     private readonly string _database = Path.Combine(Path.GetTempPath(), $"appdata-{Guid.NewGuid():N}.db");
     private Process? _gateway;
+    private Process? _server;
 
     public HttpClient Server { get; } = new() { BaseAddress = new Uri(ServerUrl) };
     public IPlaywright Playwright { get; private set; } = null!;
@@ -45,8 +46,7 @@ public sealed class AppFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         StartGateway();
-        Start("AppDataServer", $"--urls {ServerUrl.TrimEnd('/')} --ConnectionStrings:AppData=\"Data Source={_database}\"",
-            _serverOutput.Enqueue);
+        StartServer();
         Start("BelraRel.Launcher", $"--port {AppPort}", null);
         await WaitForPortAsync(GatewayPort);
         await WaitForPortAsync(new Uri(ServerUrl).Port);
@@ -102,6 +102,19 @@ public sealed class AppFixture : IAsyncLifetime
 
     public void StartGateway() =>
         _gateway = Start("IbGateway", $"\"{Path.Combine(Root, "stubs", "IbGateway", "data")}\" --port {GatewayPort}", null);
+
+    private void StartServer() =>
+        _server = Start("AppDataServer", $"--urls {ServerUrl.TrimEnd('/')} --ConnectionStrings:AppData=\"Data Source={_database}\"",
+            _serverOutput.Enqueue);
+
+    /// <summary>A brief network drop: the AppData stand-in stops and comes back on the same database.</summary>
+    public async Task RestartServerAsync()
+    {
+        _server?.Kill(true);
+        _server?.WaitForExit();
+        StartServer();
+        await WaitForPortAsync(new Uri(ServerUrl).Port);
+    }
 
     public void StopGateway()
     {

@@ -553,6 +553,10 @@ public class BrowserJobsTests
         var orders = await _app.GatewayOrdersAsync("AAPL");
         Assert.Contains(orders, o => (o.Action, o.OrderType, o.TotalQuantity, o.LimitPrice) == ("BUY", "LMT", 2m, 250.25));
         Assert.Contains(orders, o => (o.Action, o.OrderType, o.TotalQuantity) == ("SELL", "MKT", 3m));
+
+        // After a drop the hub reconnects with a new connection id; the desktop registers on it again.
+        await _app.RestartServerAsync();
+        await IBClientTests.Until(() => _app.Server.PostAsync($"api/app-data/bridge/{user}/Positions", new StringContent("")).Result.IsSuccessStatusCode, 60);
     }
 
     [Fact]

@@ -106,11 +106,22 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
             PublishStatus();
             return Task.CompletedTask;
         };
-        _connection.Reconnected += connectionId =>
+        _connection.Reconnected += async connectionId =>
         {
             _logger?.LogInformation("IbBridge: reconnected {ConnectionId}", connectionId);
+            // The hub knows the bridge by connection id, so the new connection registers again;
+            // if that fails, the user is cleared so the status says disconnected and the next
+            // ensure call reconnects.
+            try
+            {
+                await _connection.InvokeAsync("RegisterBridge", trimmedUser, _appVersion).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "IbBridge: register after reconnect failed");
+                _registeredUser = null;
+            }
             PublishStatus();
-            return Task.CompletedTask;
         };
         _connection.Closed += error =>
         {
