@@ -224,6 +224,9 @@ public class BrowserJobsTests
         await Expect(page.Locator("tfoot")).ToContainTextAsync("本區塊總計");
         await Button(page, "Cash").ClickAsync();
         await Expect(DataRows(page)).ToHaveCountAsync(17);
+        // Sorting keeps the rows that have no computed columns yet, and those keyed apart from their symbol.
+        await page.Locator("th", new() { HasText = "Symbol" }).ClickAsync();
+        await Expect(DataRows(page)).ToHaveCountAsync(17);
         await Button(page, "Ibkr").ClickAsync();
         await Expect(DataRows(page)).ToHaveCountAsync(2);
 

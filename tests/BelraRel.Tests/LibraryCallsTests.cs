@@ -1,5 +1,9 @@
+using System.Globalization;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using BelraRel.Protocols;
 using LanbeVik.Shared.Data;
@@ -95,6 +99,18 @@ public class LibraryCallsTests : IDisposable
         Assert.Equal(("AAPL", TradeType.Buy, "USD"), (trades[0].Symbol, trades[0].Type, trades[0].Currency));
         Assert.Equal(("ES", TradeType.Sell, -1d), (trades[1].Symbol, trades[1].Type, trades[1].Quantity));
         Assert.Equal(("SAP", "EUR", new DateTime(2026, 12, 3, 9, 15, 0)), (trades[2].Symbol, trades[2].Currency, trades[2].Timestamp));
+
+        // The statement's dot decimals read alike on a machine whose culture writes a comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(190.5, new IbkrParser().ParseText(statement)[0].Price);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
@@ -108,11 +124,10 @@ public class LibraryCallsTests : IDisposable
     }
 
     [Fact]
-    public async Task EmailService_SendsTheConfirmationLinkOverSmtp_OrSkipsWithoutAHost()
+    public async Task EmailService_SendsTheConfirmationLinkOverStartTls_OrSkipsWithoutAHostOrTls()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var received = AcceptOneSmtpMessageAsync(listener);
         var options = new EmailOptions
         {
             SmtpHost = "127.0.0.1",
@@ -120,23 +135,52 @@ public class LibraryCallsTests : IDisposable
             FromAddress = "noreply@lanbevik.test",
             FromName = "LanbeVik"
         };
-
-        var sent = await new EmailService(Options.Create(options), NullLogger<EmailService>.Instance)
+        Task<bool> SendAsync() => new EmailService(Options.Create(options), NullLogger<EmailService>.Instance)
             .SendEmailConfirmationAsync("ann@example.com", "ann", "http://127.0.0.1:5200/confirm-email?userId=1&token=abc");
 
-        Assert.True(sent);
-        var (envelope, data) = await received;
-        Assert.Contains("RCPT TO:<ann@example.com>", envelope);
-        var message = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data)));
-        Assert.Contains("http://127.0.0.1:5200/confirm-email?userId=1&token=abc", message.TextBody);
+        // The test's SMTP peer holds a certificate for 127.0.0.1 that this user's store trusts.
+        using var certificate = LoopbackCertificate();
+        using var trusted = X509CertificateLoader.LoadCertificate(certificate.RawData);
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Add(trusted);
+        try
+        {
+            var received = AcceptOneSmtpMessageAsync(listener, certificate);
+            Assert.True(await SendAsync());
+            var (envelope, data) = await received;
+            Assert.Contains("STARTTLS", envelope);
+            Assert.Contains("RCPT TO:<ann@example.com>", envelope);
+            var message = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data)));
+            Assert.Contains("http://127.0.0.1:5200/confirm-email?userId=1&token=abc", message.TextBody);
+        }
+        finally
+        {
+            roots.Remove(trusted);
+        }
+
+        // A server that offers no STARTTLS never gets the link in plain text.
+        var plain = AcceptOneSmtpMessageAsync(listener, null);
+        Assert.False(await SendAsync());
+        Assert.DoesNotContain("MAIL FROM", (await plain).Envelope);
 
         options.SmtpHost = "";
-        Assert.False(await new EmailService(Options.Create(options), NullLogger<EmailService>.Instance)
-            .SendEmailConfirmationAsync("ann@example.com", "ann", "x"));
+        Assert.False(await SendAsync());
     }
 
-    /// <summary>A minimal SMTP peer: records the commands and the data of one message.</summary>
-    private static async Task<(string Envelope, string Data)> AcceptOneSmtpMessageAsync(TcpListener listener)
+    private static X509Certificate2 LoopbackCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
+        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+    }
+
+    /// <summary>A minimal SMTP peer: records the commands and the data of one message; with a certificate it offers STARTTLS.</summary>
+    private static async Task<(string Envelope, string Data)> AcceptOneSmtpMessageAsync(TcpListener listener, X509Certificate2? tls)
     {
         using var client = await listener.AcceptTcpClientAsync();
         var stream = client.GetStream();
@@ -173,9 +217,17 @@ public class LibraryCallsTests : IDisposable
                 await writer.WriteLineAsync("221 bye");
                 break;
             }
+            else if (verb == "STARTTLS" && tls != null)
+            {
+                await writer.WriteLineAsync("220 go ahead");
+                var secure = new SslStream(stream);
+                await secure.AuthenticateAsServerAsync(tls);
+                reader = new StreamReader(secure, Encoding.ASCII);
+                writer = new StreamWriter(secure, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+            }
             else
             {
-                await writer.WriteLineAsync(verb == "EHLO" ? "250 test" : "250 ok");
+                await writer.WriteLineAsync(verb != "EHLO" ? "250 ok" : tls != null ? "250-test\r\n250 STARTTLS" : "250 test");
             }
         }
         return (log.ToString(), data.ToString());

@@ -35,6 +35,12 @@ public class TradeRulesTests
         var markers = MyModel.SymbolMarkers[Stock("AAPL").GetKey()];
         Assert.Equal(("green", "arrowUp", Utility.DateTimeToUnix(Day1)), (markers[0].color, markers[0].shape, markers[0].time));
         Assert.Equal(("red", "arrowDown", 195d), (markers[1].color, markers[1].shape, markers[1].price));
+
+        // A cash pair with no markers of its own yet keeps those of the other pairs in its currency.
+        var usdJpy = new CashListItem { Contract = { Symbol = "USD", SecType = "CASH", Currency = "JPY" } };
+        MyModel.TradeHistories.Add(new TradeHistory(Day1, TradeType.Buy, "GBPJPY", 200, 1000, HistorySource.IbkrTwsApi, "JPY"));
+        Utility.AddMoreCashMarker(usdJpy);
+        Assert.Equal("Buy GBPJPY 1000", Assert.Single(MyModel.SymbolMarkers[usdJpy.Contract.GetKey()]).text);
     }
 
     [Fact]
@@ -122,8 +128,11 @@ public class TradeRulesTests
         var key = Stock("AMD").GetKey();
         MyModel.SymbolColumns.TryRemove(key, out _);
         MyModel.PositionList.Clear();
+        // A position whose ticker only starts the symbol's is another instrument.
+        MyModel.PositionList.Add(new PositionListItem { Contract = Stock("AM"), QtySum = 5 });
 
         var c = Calculation.CalcColumns(key, Bars((109, 110, 1), (107, 108, 1), (103, 104, 9), (101, 102, 9), (99, 100, 9)));
+        MyModel.PositionList.Clear();
 
         Assert.Equal(100, c.VolpD1, 6);
         Assert.Equal(100.0 / 12, c.HighLowD1, 6);

@@ -48,9 +48,8 @@ namespace LanbeVik.Shared.Components
                         // Fire-and-forget through SafeBlock so a bridge connection failure shows a
                         // popup instead of going unobserved, and first render does not wait on it.
                         _= SafeBlock(() => IbBridgeHostConnector.EnsureIbBridgeConnectedAsync(AuthSessionService.Username));
-                        // Not awaited and not wrapped, so an exception here is never surfaced or
-                        // logged.
-                        _ = RefreshIbBridgeStatusAsync();
+                        // Wrapped the same way, so a status failure is logged and shown.
+                        _ = SafeBlock(() => RefreshIbBridgeStatusAsync());
                     }
                     else
                     {

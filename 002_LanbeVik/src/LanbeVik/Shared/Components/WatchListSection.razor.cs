@@ -328,9 +328,10 @@ public partial class WatchListSection
             this.sortAscend = true;
         }
 
+        // Columns are looked up by contract key, as the rows show them; an item with none yet sorts
+        // on empty columns and stays in the list.
         var list = from item in MyModel.SelectedList
-                   join column in MyModel.SymbolColumns on item.Symbol equals column.Key
-                   select new { Item = item, Column = column.Value };
+                   select new { Item = item, Column = MyModel.SymbolColumns.GetValueOrDefault(item.Contract.GetKey()) ?? new SymbolColumn() };
 
         if (!new Dictionary<ColumnTag, Func<dynamic, object>>()
             {

@@ -41,8 +41,9 @@ namespace LanbeVik.Shared.Model
                         return;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    LogTool.WriteEx(ex);
                     // Migrations may not have been applied yet; try seeding from the .tvList files.
                     try
                     {
@@ -59,14 +60,15 @@ namespace LanbeVik.Shared.Model
                             return;
                         }
                     }
-                    catch
+                    catch (Exception seedEx)
                     {
+                        LogTool.WriteEx(seedEx);
                     }
                 }
             }
 
             // Reached when there is no context, the table is empty, or seeding failed or left no
-            // rows. Exceptions from the seeding attempt are swallowed.
+            // rows. Exceptions from the seeding attempt are logged.
             MyModel.ReadAllTvList(tvListDirectory);
 
             MyModel.InitSymbolDetails(db);

@@ -194,7 +194,8 @@ public partial class Chart : BasePage, IDisposable
         {
             var list = MyModel.SelectedList.ToList();
             int selectedIdx = list.FindIndex(item => item.Symbol == MyModel.Selected.Symbol);
-            if (selectedIdx < list.Count() - 1) MyModel.Selected = list.ElementAt(++selectedIdx);
+            // As with up, a symbol not in the list (-1) keeps the current selection.
+            if (selectedIdx >= 0 && selectedIdx < list.Count() - 1) MyModel.Selected = list.ElementAt(++selectedIdx);
         }
 
         // OpenChart runs for any key, not only arrows, re-requesting history for the current

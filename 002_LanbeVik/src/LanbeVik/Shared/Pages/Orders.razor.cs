@@ -288,11 +288,11 @@ namespace LanbeVik.Shared.Pages
 
         protected override async Task OnInitializedAsync()
         {
+            // The handler is attached before the awaits, so a Dispose that runs while they are
+            // pending always detaches it.
+            IBClient.TwsTradeHistorySavedFromApi += OnTwsTradeHistorySavedFromApi;
             await base.OnInitializedAsync();
             await RefreshIbBridgeStatusAsync();
-            // The handler is attached only after both awaits finish, so history saved before then
-            // is not announced to this page. It shows up on the first render after initialization.
-            IBClient.TwsTradeHistorySavedFromApi += OnTwsTradeHistorySavedFromApi;
         }
 
         private void OnTwsTradeHistorySavedFromApi()

@@ -41,10 +41,11 @@ public sealed class EmailService : IEmailService {
 
         try {
             using SmtpClient client = new();
-            // Port 465 = SslOnConnect (implicit TLS), any other port = StartTlsWhenAvailable (e.g. 587).
+            // Port 465 = SslOnConnect (implicit TLS), any other port = StartTls (e.g. 587): a server
+            // that offers no STARTTLS gets neither the credentials nor the link in plain text.
             SecureSocketOptions socketOptions = _options.SmtpPort == 465
                 ? SecureSocketOptions.SslOnConnect
-                : SecureSocketOptions.StartTlsWhenAvailable;
+                : SecureSocketOptions.StartTls;
             await client.ConnectAsync(_options.SmtpHost, _options.SmtpPort, socketOptions, cancellationToken);
             if (!string.IsNullOrEmpty(_options.SmtpUser)) {
                 await client.AuthenticateAsync(_options.SmtpUser, _options.SmtpPassword, cancellationToken);

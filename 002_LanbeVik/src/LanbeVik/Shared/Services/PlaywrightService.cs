@@ -37,6 +37,9 @@ public class PlaywrightService
     {
         LogTool.LogMethodEntry();
         await InitAsync();
+        // A repeated login closes the previous context and its page before opening new ones.
+        if (_context != null)
+            await _context.CloseAsync();
 
         // A saved storage state restores cookies, so the login form is skipped. If that session
         // has expired, the dashboard check below fails and nothing is saved.

@@ -99,12 +99,12 @@ public sealed class IbkrParser : TradeParser
             try
             {
                 var time = DateTime.ParseExact(cols[1], "yyyy-MM-dd, HH:mm:ss", CultureInfo.InvariantCulture);
-                // Parsed with the current culture, unlike the timestamp. The sign sets the
+                // Parsed with the invariant culture, like the timestamp. The sign sets the
                 // direction, and a quantity of zero counts as a sell.
-                var quantity = double.Parse(cols[2]);
+                var quantity = double.Parse(cols[2], CultureInfo.InvariantCulture);
                 var tt = quantity > 0 ? TradeType.Buy : TradeType.Sell;
                 var symbol = NormalizeSymbol(cols[0]);
-                var price = double.Parse(cols[3]);
+                var price = double.Parse(cols[3], CultureInfo.InvariantCulture);
 
                 trades.Add(new Trade(time, tt, symbol, price, quantity, currency));
             }

@@ -129,9 +129,10 @@ public class Utility
         if (string.IsNullOrWhiteSpace(timeStr))
             return DateTime.MinValue;
 
-        // Keeps only the first 17 characters, the length of "yyyyMMdd-HH:mm:ss", so any trailing
-        // zone text is dropped. The dash is then replaced so the value matches the space-separated
-        // format below. Input that is already space-separated passes through unchanged.
+        // Two spaces between date and time become one, then only the first 17 characters, the
+        // length of "yyyyMMdd-HH:mm:ss", are kept, so any trailing zone text is dropped. The dash
+        // is then replaced so the value matches the space-separated format below.
+        timeStr = timeStr.Replace("  ", " ", StringComparison.Ordinal);
         string compact = (timeStr.Length >= 17 ? timeStr[..17] : timeStr)
             .Replace("-", " ", StringComparison.Ordinal)
             .Trim();
@@ -666,10 +667,9 @@ public class Utility
 
         string key = baseItem.Contract.GetKey();
         
-        // Markers are appended to the list already stored in SymbolMarkers when the key exists.
-        List<ChartMarker> lstMarker = MyModel.SymbolMarkers.ContainsKey(key) 
-            ? MyModel.SymbolMarkers[key] 
-            : [];
+        // Markers are appended to the list stored in SymbolMarkers; a key with none yet gets a new
+        // stored list.
+        List<ChartMarker> lstMarker = MyModel.SymbolMarkers.GetOrAdd(key, _ => []);
 
         string currency1 = baseItem.Contract.Symbol;
         string currency2 = baseItem.Contract.Currency;

@@ -1,6 +1,7 @@
 using BelraRel.Protocols;
 using IBApi;
 using Contract = IBApi.Contract;
+using LanbeVik.Shared.Helper;
 
 namespace LanbeVik.Shared.TradeLogic {
     public static class Calculation {
@@ -20,9 +21,9 @@ namespace LanbeVik.Shared.TradeLogic {
             columns.Close = lastBar.Close;
             columns.VolAvD3 = (double)bars.TakeLast(3).Select(item => item.Volume).Average();
             columns.VolpD1 = averageVolume > 0 ? columns.VolAvD3 * 100 / (double)averageVolume : 0;
-            columns.HighLowD1 = (bars.Last().Close - lowest) * 100 / (highest - lowest);
+            columns.HighLowD1 = highest > lowest ? (bars.Last().Close - lowest) * 100 / (highest - lowest) : 0;
 
-            PositionListItem? positionItem = LanbeVik.Shared.Model.MyModel.PositionList.FirstOrDefault(item => symbol.StartsWith(item.Contract.Symbol));
+            PositionListItem? positionItem = LanbeVik.Shared.Model.MyModel.PositionList.FirstOrDefault(item => symbol == item.Contract.GetKey() || symbol == item.Contract.Symbol + item.Contract.Currency);
             if (positionItem == null) {
                 NewPositionOperationLogic.CheckInOutAction(ref columns);
                 return columns;

@@ -1,5 +1,6 @@
 using BelraRel.Protocols;
 using Contract = IBApi.Contract;
+using LanbeVik.Shared.Helper;
 
 namespace LanbeVik.Shared.TradeLogic {
     /// <summary>
@@ -7,7 +8,7 @@ namespace LanbeVik.Shared.TradeLogic {
     /// </summary>
     public static class ExistingPositionOperationLogic {
         public const string MatchRuleChartColumns =
-            "Calculation.CalcColumns: symbol.StartsWith(position.Contract.Symbol)";
+            "Calculation.CalcColumns: symbol == position.Contract.GetKey() || symbol == position.Contract.Symbol + position.Contract.Currency";
 
         public const string MatchRuleOrderDialog =
             "Chart.OpenOrderDialog: Selected.Contract.Symbol == position.Contract.Symbol";
@@ -26,7 +27,7 @@ namespace LanbeVik.Shared.TradeLogic {
         public static PositionListItem? FindPositionForBarSymbol(string barSymbolKey) {
             LogTool.LogMethodEntry();
             return LanbeVik.Shared.Model.MyModel.PositionList.FirstOrDefault(p =>
-                barSymbolKey.StartsWith(p.Contract.Symbol, StringComparison.Ordinal));
+                barSymbolKey == p.Contract.GetKey() || barSymbolKey == p.Contract.Symbol + p.Contract.Currency);
         }
 
         public static void CheckInOutAction(ref BelraRel.Protocols.SymbolColumn columns) {

@@ -552,7 +552,7 @@ namespace LanbeVik.Shared.Pages.Backend
 
         /// <summary>
         /// Rows are sorted by ListName and then by Id, so entries of one list stay together in
-        /// insertion order. On success any previous status message is cleared. On failure, the
+        /// insertion order. On success a previous error status is cleared. On failure, the
         /// exception text becomes an error status and the old _rows are kept.
         /// </summary>
         private async Task LoadAsync()
@@ -566,10 +566,9 @@ namespace LanbeVik.Shared.Pages.Backend
                         .OrderBy(w => w.ListName)
                         .ThenBy(w => w.Id)
                         .ToList();
-                    // This also clears the success message just set by CreateAsync, SaveEditAsync
-                    // or DeleteAsync, because those call LoadAsync last. That message only
-                    // survives if the reload fails.
-                    _status = "";
+                    // Only an error is cleared, so the success message just set by CreateAsync,
+                    // SaveEditAsync or DeleteAsync, which call LoadAsync last, stays shown.
+                    if (_statusIsError) _status = "";
                 }
                 catch (Exception ex)
                 {
@@ -678,9 +677,9 @@ namespace LanbeVik.Shared.Pages.Backend
                     _editModel.SectionName = _editModel.SectionName;
                     // Symbol is uppercased with invariant culture, the same way as on create.
                     _editModel.Symbol = _editModel.Symbol.Trim().ToUpperInvariant();
-                    // Unlike create, a blank SecType here becomes null rather than "STK".
+                    // As on create, a blank SecType falls back to "STK".
                     _editModel.SecType = string.IsNullOrWhiteSpace(_editModel.SecType)
-                        ? null
+                        ? "STK"
                         : _editModel.SecType.Trim();
                     _editModel.Currency = string.IsNullOrWhiteSpace(_editModel.Currency)
                         ? null
