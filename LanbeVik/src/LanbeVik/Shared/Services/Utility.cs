@@ -89,8 +89,8 @@ public class Utility
     // .NET: Local = PC/server TimeZoneInfo.Local. DateTime.Kind: Local (aware local),
     // Utc (aware UTC), Unspecified (no zone in CLR — assumed UTC here).
     //
-    // TWS execution.Time / commissionReport.Time: wall clock in the satellite API
-    // (trader workstation) TimeZoneInfo.Local. DB DateTime usually Kind=Unspecified;
+    // TWS execution.Time / commissionReport.Time: wall clock in the TWS API
+    // (Trader Workstation) TimeZoneInfo.Local. DB DateTime usually Kind=Unspecified;
     // convert TWS→UTC with ParseTwsExecutionTimeToUtc. Store UTC or server-local
     // consistently; UTC recommended across machines.
     //
@@ -119,7 +119,7 @@ public class Utility
     }
 
     /// <summary>
-    /// Parses a satellite API execution or commission calendar clock — wall clock in
+    /// Parses a TWS API execution or commission calendar clock — wall clock in
     /// <see cref="TimeZoneInfo.Local"/>.
     /// </summary>
     public static DateTime ParseTwsExecutionTimeToUtc(string timeStr)
@@ -367,7 +367,7 @@ public class Utility
     }
 
     /// <summary>
-    /// Builds React-plugin marker objects so <c>time</c> matches <see cref="IbTimeToLightweightChartTime"/> for each bar.
+    /// Builds lightweight-charts marker objects so <c>time</c> matches <see cref="IbTimeToLightweightChartTime"/> for each bar.
     /// Keys: <c>time</c>, <c>position</c>, <c>price</c>, <c>color</c>, <c>shape</c>, <c>text</c>, <c>symbol</c>.
     /// </summary>
     public static List<Dictionary<string, object?>> ToLightweightMarkerPayloads(
