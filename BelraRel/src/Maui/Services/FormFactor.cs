@@ -9,14 +9,14 @@ public class FormFactor : IFormFactor
 {
     public string GetFormFactor()
     {
-        LogTool.LogMethodEntry("GetFormFactor", @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\FormFactor.cs");
+        LogTool.LogMethodEntry();
         // Returns the MAUI idiom name as text, so callers get whatever name the enum value has.
         return DeviceInfo.Idiom.ToString();
     }
 
     public string GetPlatform()
     {
-        LogTool.LogMethodEntry("GetPlatform", @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\FormFactor.cs");
+        LogTool.LogMethodEntry();
         // The platform and OS version are joined with " - " into one display string.
         return $"{DeviceInfo.Platform} - {DeviceInfo.VersionString}";
     }

@@ -34,7 +34,7 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
         IOptions<CloudIbHostOptions> cloudIb,
         ILogger<IbBridgeConnectionService>? logger = null)
     {
-        LogTool.LogMethodEntry(".ctor", @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\MauiIbBridgeConnectionService.cs");
+        LogTool.LogMethodEntry();
         _ibClient = ibClient;
         _appData = appData;
         _cloudIb = cloudIb;
@@ -64,7 +64,7 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
 
     public async Task EnsureIbBridgeConnectedAsync(string? userName, CancellationToken cancellationToken = default)
     {
-        LogTool.LogMethodEntry(nameof(EnsureIbBridgeConnectedAsync), @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\MauiIbBridgeConnectionService.cs");
+        LogTool.LogMethodEntry();
         var trimmedUser = userName?.Trim();
         // A blank or whitespace user name makes this a no-op, leaving any existing connection as
         // it is.
@@ -157,7 +157,7 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
         string barsJson,
         CancellationToken cancellationToken = default)
     {
-        LogTool.LogMethodEntry(nameof(UploadBarAsync), @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\MauiIbBridgeConnectionService.cs");
+        LogTool.LogMethodEntry();
         // Uploads are silently dropped when no connection exists; a connection that exists but is
         // not connected still calls InvokeAsync and can throw.
         if (_connection is null)
@@ -172,7 +172,7 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
         int source,
         CancellationToken cancellationToken = default)
     {
-        LogTool.LogMethodEntry(nameof(UploadContractDetailsAsync), @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\MauiIbBridgeConnectionService.cs");
+        LogTool.LogMethodEntry();
         if (_connection is null)
             return Task.CompletedTask;
 
@@ -186,7 +186,7 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
 
     private async Task OnBridgeRequestAsync(string requestId, string operation, string payloadJson)
     {
-        LogTool.LogMethodEntry(nameof(OnBridgeRequestAsync), @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\MauiIbBridgeConnectionService.cs");
+        LogTool.LogMethodEntry();
         if (_connection is null)
             return;
 
@@ -217,7 +217,7 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
 
     private async Task DisposeConnectionAsync()
     {
-        LogTool.LogMethodEntry(nameof(DisposeConnectionAsync), @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\MauiIbBridgeConnectionService.cs");
+        LogTool.LogMethodEntry();
         if (_connection is null)
             return;
 
@@ -239,7 +239,7 @@ public sealed class IbBridgeConnectionService : IIbBridgeHostConnector, IAsyncDi
 
     public async ValueTask DisposeAsync()
     {
-        LogTool.LogMethodEntry(nameof(DisposeAsync), @"D:\Users\Zaldezo\LanbeVik\SVN\Source\LanbeVik\LanbeVikApp.Maui\Services\MauiIbBridgeConnectionService.cs");
+        LogTool.LogMethodEntry();
         await DisposeConnectionAsync().ConfigureAwait(false);
     }
 }

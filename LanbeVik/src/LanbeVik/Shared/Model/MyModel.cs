@@ -441,7 +441,7 @@ namespace LanbeVik.Shared.Model
 
         public MyModel()
         {
-            LogTool.LogMethodEntry(".ctor");
+            LogTool.LogMethodEntry();
 
             if(!Directory.Exists(DataPath))
                 Directory.CreateDirectory(DataPath);

@@ -19,7 +19,7 @@ public static class SystemWatchListSeeder
     /// </summary>
     public static string ResolveTvListDirectory(string webContentRootPath)
     {
-        LogTool.LogMethodEntry("ResolveTvListDirectory", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\SystemWatchListSeeder.cs");
+        LogTool.LogMethodEntry();
         // webContentRootPath is .../wwwroot/ - TvList lives one level up in Data/TvList
         var candidate = Path.GetFullPath(Path.Combine(webContentRootPath, "..", "Data", "TvList"));
         if (Directory.Exists(candidate))
@@ -35,7 +35,7 @@ public static class SystemWatchListSeeder
 
     public static void EnsureSeeded(AppDbContext db, string tvListDirectory, ILogger logger)
     {
-        LogTool.LogMethodEntry("EnsureSeeded", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\SystemWatchListSeeder.cs");
+        LogTool.LogMethodEntry();
         if (string.IsNullOrEmpty(tvListDirectory) || !Directory.Exists(tvListDirectory))
         {
             logger?.LogWarning("System watchlist seed skipped: TvList directory not found.");
@@ -72,7 +72,7 @@ public static class SystemWatchListSeeder
 
     private static EfWatchList ToEntry(BelraRel.Protocols.WatchListItem item)
     {
-        LogTool.LogMethodEntry("ToEntry", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\SystemWatchListSeeder.cs");
+        LogTool.LogMethodEntry();
         var c = item.Contract;
         return new EfWatchList
         {

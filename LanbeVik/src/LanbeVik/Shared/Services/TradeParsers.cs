@@ -20,7 +20,7 @@ public abstract class TradeParser
 
     public List<Trade> ParseFiles()
     {
-        LogTool.LogMethodEntry("ParseFiles", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\TradeParsers.cs");
+        LogTool.LogMethodEntry();
         // Only files directly in the application base directory whose names match Pattern are
         // read, for example trades_ibkr* for IbkrParser.
         var files = Directory.EnumerateFiles(AppContext.BaseDirectory, Pattern);
@@ -35,14 +35,14 @@ public abstract class TradeParser
 
     public List<Trade> ParseFile(string filePath)
     {
-        LogTool.LogMethodEntry("ParseFile", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\TradeParsers.cs");
+        LogTool.LogMethodEntry();
         var txt = File.ReadAllText(filePath);
         return ParseText(txt);
     }
 
     public void WriteJson(IEnumerable<Trade> trades)
     {
-        LogTool.LogMethodEntry("WriteJson", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\TradeParsers.cs");
+        LogTool.LogMethodEntry();
         var histTrades = trades.Select(t => new TradeHistory(t.Timestamp, t.Type, t.Symbol, t.Price, t.Quantity, Name.ToLowerInvariant() switch
         {
             "ibkrflex" => HistorySource.IbkrFlex,
@@ -78,7 +78,7 @@ public sealed class IbkrParser : TradeParser
 
     public override List<Trade> ParseText(string text)
     {
-        LogTool.LogMethodEntry("ParseText", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\TradeParsers.cs");
+        LogTool.LogMethodEntry();
         var trades = new List<Trade>();
         
         var lines = text.Split(["\r\n", "\n"], StringSplitOptions.None).Where(line => !string.IsNullOrWhiteSpace(line)).ToArray();
@@ -121,7 +121,7 @@ public sealed class IbkrParser : TradeParser
 
     bool IsCurrency(string str)
     {
-        LogTool.LogMethodEntry("IsCurrency", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\TradeParsers.cs");
+        LogTool.LogMethodEntry();
         return str switch
         {
             "USD" => true,
@@ -141,7 +141,7 @@ public sealed class IbkrParser : TradeParser
 
     protected override string NormalizeSymbol(string symbol)
     {
-        LogTool.LogMethodEntry("NormalizeSymbol", @"D:\Users\devuser\LanbeVik\SVN\Source\LanbeVik\LanbeVik.Shared\Services\TradeParsers.cs");
+        LogTool.LogMethodEntry();
         // A root of 2 to 4 word characters plus a month-code letter and one digit keeps only the
         // root: ESZ4 gives ES.
         var monthCodeMatch = Regex.Match(symbol, @"^(\w{2,4})[FGHJKMNQUVXZ]\d$");
