@@ -172,19 +172,19 @@ namespace BelraRel.Maui.Services
                 // callback does not resume this method on that thread.
                 var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-                void Onfinished(string completedKey)
+                void OnFinished(string completedKey)
                 {
                     if (completedKey == dto.ContractKey)
                     {
                         // The handler unsubscribes itself on the matching key, and the finally
                         // below removes it again in case of timeout; removing twice is harmless
                         // for a delegate.
-                        ib.HistoricalDataCompleted -= Onfinished;
+                        ib.HistoricalDataCompleted -= OnFinished;
                         tcs.TrySetResult(true);
                     }
                 }
 
-                ib.HistoricalDataCompleted += Onfinished;
+                ib.HistoricalDataCompleted += OnFinished;
                 try
                 {
                     ib.RequestHistoricalData(baseItem, fromQuoteTable: true);
@@ -194,7 +194,7 @@ namespace BelraRel.Maui.Services
                 }
                 finally
                 {
-                    ib.HistoricalDataCompleted -= Onfinished;
+                    ib.HistoricalDataCompleted -= OnFinished;
                 }
 
                 // An empty list is serialized when no bars were stored under the key, so the

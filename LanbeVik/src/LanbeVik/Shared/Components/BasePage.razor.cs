@@ -23,7 +23,7 @@ namespace LanbeVik.Shared.Components
 
 
         protected bool IsLoading = false;
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
         }
         protected override async Task OnAfterRenderAsync(bool firstRender)

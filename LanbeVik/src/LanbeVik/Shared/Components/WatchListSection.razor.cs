@@ -356,10 +356,10 @@ public partial class WatchListSection
 
         // OrderBy is stable, so ties keep their previous order. Regrouping afterwards keeps this
         // sort order inside each section.
-        var ItemAndValueList = (sortAscend ? list.OrderBy(method) : list.OrderByDescending(method))
+        var sortedItems = (sortAscend ? list.OrderBy(method) : list.OrderByDescending(method))
             .Select(x => (BaseListItem)x.Item).ToList();
 
-        MyModel.SelectedList = ShouldShowSectionHeaders() ? GroupBySectionOrder(ItemAndValueList) : ItemAndValueList;
+        MyModel.SelectedList = ShouldShowSectionHeaders() ? GroupBySectionOrder(sortedItems) : sortedItems;
         _displayList = GetDisplayOrderedItems();
         StateHasChanged();
     }

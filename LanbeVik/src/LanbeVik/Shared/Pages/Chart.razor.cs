@@ -124,7 +124,7 @@ public partial class Chart : BasePage, IDisposable
     /// <summary>
     /// 僅用於本頁手動刷新的 TWS 交易輔助（reqExecutions）；不含歷史 K 線。
     /// </summary>
-    void RefreshTwsExecutionsAsync()
+    void RefreshTwsExecutions()
     {
         LogTool.LogMethodEntry();
         IBClient.RequestTwsApiExecutionsOnly();
@@ -332,7 +332,7 @@ public partial class Chart : BasePage, IDisposable
 
         if (MyModel.Selected == null) return;
         // The indexer throws if the selected symbol has no SymbolColumns entry.
-        var symbol = MyModel.SymbolColumns[MyModel.Selected.Symbol];
+        var column = MyModel.SymbolColumns[MyModel.Selected.Symbol];
 
         var currentQuantity = ExistingPositionOperationLogic.GetCurrentQuantityForSelectedContract(MyModel.Selected.Contract);
         var currency = MyModel.Selected.Contract.Currency;
@@ -342,11 +342,11 @@ public partial class Chart : BasePage, IDisposable
         {
             Symbol = MyModel.Selected.Contract.Symbol,
             Currency = currency,
-            InitAmountUsd = symbol.InitAmountUsd,
-            DiffFirst = symbol.DiffFirst,
-            CurrentAmountUsd = Calculation.CalcAmountUsd(currentQuantity, symbol.Close, rateToUsd, MyModel.Selected.Contract),
+            InitAmountUsd = column.InitAmountUsd,
+            DiffFirst = column.DiffFirst,
+            CurrentAmountUsd = Calculation.CalcAmountUsd(currentQuantity, column.Close, rateToUsd, MyModel.Selected.Contract),
             FxRate = rateToUsd,
-            Price = symbol.Close
+            Price = column.Close
         });
     }
 

@@ -17,10 +17,10 @@ namespace LanbeVik.Shared.Pages
 
         [Inject] private IJSRuntime JSRuntime { get; set; }
 
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
-        __builder.AddMarkupContent(0, "<h3>TradingView K 線圖</h3>\r\n\r\n");
-        __builder.AddMarkupContent(1, "<div class=\"card\"><div class=\"card-body d-flex justify-content-center\"><div id=\"tradingview_chart\" style=\"width: 800px; height: 500px;\"></div></div></div>");
+            builder.AddMarkupContent(0, "<h3>TradingView K 線圖</h3>\r\n\r\n");
+            builder.AddMarkupContent(1, "<div class=\"card\"><div class=\"card-body d-flex justify-content-center\"><div id=\"tradingview_chart\" style=\"width: 800px; height: 500px;\"></div></div></div>");
         }
 
         /// <summary>

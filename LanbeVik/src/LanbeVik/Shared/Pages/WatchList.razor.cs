@@ -299,11 +299,11 @@ namespace LanbeVik.Shared.Pages
 
                 // Totals are first computed here rather than in OnInitialized, after the contract
                 // data above has been loaded or requested.
-                UpdateSectionLabelAndTotals();
+                UpdateSectionTotals();
             }
         }
 
-        private void UpdateSectionLabelAndTotals()
+        private void UpdateSectionTotals()
         {
             // The list is snapshotted so totals are summed over one fixed set. A null SelectedList
             // gives an empty list and both totals stay zero.
@@ -365,7 +365,7 @@ namespace LanbeVik.Shared.Pages
             // The label is set first, then totals are recomputed. The totals call also triggers
             // the re-render that shows both.
             UpdateSectionLabel();
-            UpdateSectionLabelAndTotals();
+            UpdateSectionTotals();
         }
 
         // ===== Click event handlers =====
