@@ -28,8 +28,7 @@ namespace BelraRel.Maui.Services
         /// </summary>
         public Task<IbBridgeStatusInfo> GetStatusAsync(string userName, CancellationToken cancellationToken = default)
         {
-            var info = _bridgeConnectionService.GetCurrentStatus();
-            return Task.FromResult<IbBridgeStatusInfo>(info);
+            return Task.FromResult(_bridgeConnectionService.GetCurrentStatus());
         }
     }
 }

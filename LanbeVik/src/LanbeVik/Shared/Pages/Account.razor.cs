@@ -176,9 +176,7 @@ public class Account : BasePage
                 builder.AddMarkupContent(66, "\n                                    ");
                 builder.OpenElement(67, "td");
                 builder.AddAttribute(68, "class", "text-end");
-                // Cast to object so the value goes through the object overload and is rendered
-                // with its default string form.
-                builder.AddContent(69, (object)position.QtySum);
+                builder.AddContent(69, position.QtySum);
                 builder.CloseElement();
                 builder.CloseElement();
             }

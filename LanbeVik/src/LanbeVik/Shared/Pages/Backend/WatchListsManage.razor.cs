@@ -674,7 +674,6 @@ namespace LanbeVik.Shared.Pages.Backend
                     // _editModel is normalized in place. If UpdateAsync throws, the edit row stays
                     // open and shows the trimmed values.
                     _editModel.ListName = _editModel.ListName.Trim();
-                    _editModel.SectionName = _editModel.SectionName;
                     // Symbol is uppercased with invariant culture, the same way as on create.
                     _editModel.Symbol = _editModel.Symbol.Trim().ToUpperInvariant();
                     // As on create, a blank SecType falls back to "STK".
