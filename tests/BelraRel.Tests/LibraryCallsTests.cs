@@ -19,7 +19,7 @@ using Xunit;
 
 namespace BelraRel.Tests;
 
-/// <summary>Job 19: the library calls that no screen makes.</summary>
+/// <summary>The library calls that no screen makes.</summary>
 [Collection(AppCollection.Name)]
 public class LibraryCallsTests : IDisposable
 {

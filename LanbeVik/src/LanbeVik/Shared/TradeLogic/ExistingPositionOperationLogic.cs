@@ -35,11 +35,11 @@ namespace LanbeVik.Shared.TradeLogic {
 
             columns.OutScore = columns.DiffLast;
             columns.InScore = -columns.DiffLast;
-            if (columns.OutScore > 5) {
+            if (columns.OutScore > GridOutPercent) {
                 columns.Action = ActionStatus.Out.ToString();
                 return;
             }
-            if (columns.InScore > 5) {
+            if (columns.InScore > -GridInPercent) {
                 columns.Action = ActionStatus.In.ToString();
             }
         }

@@ -53,11 +53,8 @@ public static class IbGatewayLauncher
     public static bool EnsureGatewayRunning()
     {
         LogTool.LogMethodEntry();
-        // Loopback on port 4001 is fixed here; IsGatewayListening itself takes any host and port.
-        const string host = "127.0.0.1";
-        const int port = 4001;
-
-        if (IsGatewayListening(host, port))
+        // The host and port come from Config; IsGatewayListening itself takes any host and port.
+        if (IsGatewayListening(Config.IbGatewayHost, Config.IbGatewayPort))
         {
             LogTool.WriteLog("IB Gateway: already running.");
             return true;
@@ -74,11 +71,10 @@ public static class IbGatewayLauncher
 
         // Blocks the calling thread for up to 90 seconds; TryStartGateway is the non-blocking
         // alternative.
-        const int waitSeconds = 90;
-        var deadline = DateTime.UtcNow.AddSeconds(waitSeconds);
+        var deadline = DateTime.UtcNow.AddSeconds(Config.IbGatewayStartTimeoutSeconds);
         while (DateTime.UtcNow < deadline)
         {
-            if (IsGatewayListening(host, port))
+            if (IsGatewayListening(Config.IbGatewayHost, Config.IbGatewayPort))
             {
                 LogTool.WriteLog("IB Gateway: started and listening.");
                 return true;
@@ -89,7 +85,7 @@ public static class IbGatewayLauncher
         }
 
         // Reached when the port never answered before the deadline.
-        LogTool.WriteLog($"IB Gateway: did not become available within {waitSeconds}s.");
+        LogTool.WriteLog($"IB Gateway: did not become available within {Config.IbGatewayStartTimeoutSeconds}s.");
         return false;
     }
 
